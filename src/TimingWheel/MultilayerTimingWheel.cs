@@ -1,0 +1,273 @@
+using System.Collections.Generic;
+using Quill.Foundation.Common.Extensions;
+
+namespace Quill.Foundation.Common.TimingWheel;
+
+/// <summary>
+/// Multilayer wheel time manages multi-layer wheel 
+/// to allow expiration time tasks to overflow from the lower layer to the upper layer at most.
+/// </summary>
+public class MultilayerTimingWheel
+{
+    /// <summary>
+    /// The year wheel covers the start year plus 19 more; a task expiring outside that range throws
+    /// KeyNotFoundException when added.
+    /// </summary>
+    private const int _years = 20;
+    private const int _months = 12;
+    private const int _days = 31;
+    private const int _hours = 24;
+    private const int _minutes = 60;
+    private const int _seconds = 60;
+    /// <summary>
+    /// Ten slots of 100 ms each cover one second.
+    /// </summary>
+    private const int _milliseconds = 10;
+
+    private static readonly int _interval = 100;
+    private static readonly object _locker;
+    private static readonly Dictionary<int, LinkedList<TimingWheelTask>> _yearWheel;
+    private static readonly Dictionary<int, LinkedList<TimingWheelTask>> _monthWheel;
+    private static readonly Dictionary<int, LinkedList<TimingWheelTask>> _dayWheel;
+    private static readonly Dictionary<int, LinkedList<TimingWheelTask>> _hourWheel;
+    private static readonly Dictionary<int, LinkedList<TimingWheelTask>> _minuteWheel;
+    private static readonly Dictionary<int, LinkedList<TimingWheelTask>> _secondWheel;
+    private static readonly Dictionary<int, LinkedList<TimingWheelTask>> _millisecondWheel;
+
+    private static DateTime _expectedHandleTime;
+
+    static MultilayerTimingWheel()
+    {
+        _locker = new();
+        // The first tick is aligned to the start of the current second, so slot indexes line up
+        // with whole 100 ms steps.
+        _expectedHandleTime = DateTime.Now.AddMilliseconds(-1 * DateTime.Now.Millisecond);
+        _yearWheel = Enumerable.Range(DateTime.Now.Year, _years).ToDictionary(x => x, x => new LinkedList<TimingWheelTask>());
+        _monthWheel = Enumerable.Range(1, _months).ToDictionary(x => x, x => new LinkedList<TimingWheelTask>());
+        _dayWheel = Enumerable.Range(1, _days).ToDictionary(x => x, x => new LinkedList<TimingWheelTask>());
+        _hourWheel = Enumerable.Range(0, _hours).ToDictionary(x => x, x => new LinkedList<TimingWheelTask>());
+        _minuteWheel = Enumerable.Range(0, _minutes).ToDictionary(x => x, x => new LinkedList<TimingWheelTask>());
+        _secondWheel = Enumerable.Range(0, _seconds).ToDictionary(x => x, x => new LinkedList<TimingWheelTask>());
+        _millisecondWheel = Enumerable.Range(0, _milliseconds).ToDictionary(x => x, x => new LinkedList<TimingWheelTask>());
+        // Starts the background loop as soon as the type is first used; it runs for the life of
+        // the process.
+        Initialize();
+    }
+
+    private static void Initialize()
+    {
+        Task.Run(async () =>
+        {
+            while (true)
+            {
+                try
+                {
+                    await UpdateAsync(_expectedHandleTime);
+                    // The next tick comes from the previous planned time, not from the clock, so
+                    // delay does not build up; when running late, ticks run back to back until the
+                    // loop catches up.
+                    _expectedHandleTime = _expectedHandleTime.AddMilliseconds(_interval);
+                    // TimeSpan.Milliseconds is only the millisecond part, 0 to 999, so a gap of
+                    // 1.2 s waits just 200 ms.
+                    var num = Math.Max(0, (_expectedHandleTime - DateTime.Now).Milliseconds);
+                    if (num > 0)
+                    {
+                        await Task.Delay(num);
+                    }
+                }
+                catch (Exception)
+                {
+                    // After a failure, _expectedHandleTime is not moved forward, so the same tick
+                    // is tried again after the pause.
+                    await Task.Delay(2000);
+                }
+            }
+        });
+    }
+
+    private static async Task UpdateAsync(DateTime occurredTime)
+    {
+        var list = new List<TimingWheelTask>();
+        lock (_locker)
+        {
+            // Tasks cascade down one level per wheel, and only from the slot that matches the
+            // current time, so each task reaches the level below when its larger unit comes due.
+            var linkedList = _yearWheel[occurredTime.Year];
+            while (linkedList.Count > 0)
+            {
+                var value = linkedList.First();
+                linkedList.RemoveFirst();
+                _monthWheel[value.ExpectedTime.Month].AddLast(value);
+            }
+
+            var linkedList2 = _monthWheel[occurredTime.Month];
+            while (linkedList2.Count > 0)
+            {
+                var value2 = linkedList2.First();
+                linkedList2.RemoveFirst();
+                _dayWheel[value2.ExpectedTime.Day].AddLast(value2);
+            }
+
+            var linkedList3 = _dayWheel[occurredTime.Day];
+            while (linkedList3.Count > 0)
+            {
+                var value3 = linkedList3.First();
+                linkedList3.RemoveFirst();
+                _hourWheel[value3.ExpectedTime.Hour].AddLast(value3);
+            }
+
+            var linkedList4 = _hourWheel[occurredTime.Hour];
+            while (linkedList4.Count > 0)
+            {
+                var value4 = linkedList4.First();
+                linkedList4.RemoveFirst();
+                _minuteWheel[value4.ExpectedTime.Minute].AddLast(value4);
+            }
+
+            var linkedList5 = _minuteWheel[occurredTime.Minute];
+            while (linkedList5.Count > 0)
+            {
+                var value5 = linkedList5.First();
+                linkedList5.RemoveFirst();
+                _secondWheel[value5.ExpectedTime.Second].AddLast(value5);
+            }
+
+            var linkedList6 = _secondWheel[occurredTime.Second];
+            while (linkedList6.Count > 0)
+            {
+                var value6 = linkedList6.First();
+                linkedList6.RemoveFirst();
+                // The slot is rounded up; for example, 250 ms gives 2.5, which rounds to 3. The
+                // modulo maps 950 ms or more, which rounds up to 10, onto slot 0 of the same
+                // second.
+                var num = ((decimal)value6.ExpectedTime.Millisecond / _interval).RoundPositive(0) % _milliseconds;
+                _millisecondWheel[(int)num].AddLast(value6);
+            }
+
+            // The current tick rounds down, so a task due at 250 ms fires on the 300 ms tick,
+            // never early.
+            var num2 = ((decimal)occurredTime.Millisecond / _interval).RoundNegative(0) % _milliseconds;
+            var linkedList7 = _millisecondWheel[(int)num2];
+            while (linkedList7.Count > 0)
+            {
+                var value7 = linkedList7.First();
+                linkedList7.RemoveFirst();
+                list.Add(value7);
+            }
+        }
+
+        // Tasks run outside the lock, so they can add or remove tasks without deadlock; they run
+        // in batches of 500.
+        foreach (var item in list.Chunk(500))
+        {
+            await Task.WhenAll(item.Select(x => ExecuteTasAsync(x)));
+        }
+    }
+
+    private static async Task ExecuteTasAsync(TimingWheelTask task)
+    {
+        // A true result re-adds the task, and it is placed again by its ExpectedTime.
+        if (await task.ExecuteAsync())
+        {
+            AddTask(task);
+        }
+    }
+
+    /// <summary>
+    /// Add a <see cref="TimingWheelTask"/> to <see cref="MultilayerTimingWheel"/>.
+    /// </summary>
+    /// <param name="task"></param>
+    public static void AddTask(TimingWheelTask task)
+    {
+        lock (_locker)
+        {
+            AddTaskWithoutLock(task);
+        }
+    }
+
+    /// <summary>
+    /// Add a Range of <see cref="TimingWheelTask"/> to <see cref="MultilayerTimingWheel"/>.
+    /// </summary>
+    /// <param name="tasks"></param>
+    public static void AddTask(IEnumerable<TimingWheelTask> tasks)
+    {
+        lock (_locker)
+        {
+            foreach (var task in tasks)
+            {
+                AddTaskWithoutLock(task);
+            }
+        }
+    }
+
+    private static void AddTaskWithoutLock(TimingWheelTask task)
+    {
+        if (task.ExpectedTime >= _expectedHandleTime)
+        {
+            _yearWheel[task.ExpectedTime.Year].AddLast(task);
+        }
+        else
+        {
+            // A task already past due runs at once and is not awaited, so its exceptions are not
+            // seen here.
+            ExecuteTasAsync(task);
+        }
+    }
+
+    /// <summary>
+    /// Remove a <see cref="TimingWheelTask"/> from <see cref="MultilayerTimingWheel"/>.
+    /// </summary>
+    /// <param name="task"></param>
+    public static void RemoveTask(TimingWheelTask task)
+    {
+        lock (_locker)
+        {
+            // The wheels are searched from year down to millisecond; the first match removes the
+            // task and stops, so each task is removed once at most.
+            if (RemoveTask(_yearWheel, task))
+            {
+                return; // year
+            }
+
+            if (RemoveTask(_monthWheel, task))
+            {
+                return; // month
+            }
+
+            if (RemoveTask(_dayWheel, task))
+            {
+                return; // day
+            }
+
+            if (RemoveTask(_hourWheel, task))
+            {
+                return; // hour
+            }
+
+            if (RemoveTask(_minuteWheel, task))
+            {
+                return; // minute
+            }
+
+            if (RemoveTask(_secondWheel, task))
+            {
+                return; // second
+            }
+
+            RemoveTask(_millisecondWheel, task);
+        }
+    }
+
+    private static bool RemoveTask(Dictionary<int, LinkedList<TimingWheelTask>> wheel, TimingWheelTask task)
+    {
+        foreach (var list in wheel.Values)
+        {
+            if (list.Remove(task))
+            {
+                return true;
+            }
+        }
+
+        return false;
+    }
+}
