@@ -1,6 +1,5 @@
 using System.Collections;
 using System.Reflection;
-using Quill.Foundation.Common.Reflection;
 
 namespace Quill.Foundation.Common.Extensions;
 
