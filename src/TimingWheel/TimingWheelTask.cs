@@ -53,9 +53,11 @@ public class TimingWheelTask
         await TriggerFunc.Invoke(this).IgnoreExceptionAsync();
         if (LoopInterval != null)
         {
+            // The run at the end time is the last one, so false stops the loop.
+            if (ExpectedTime >= LoopInterval.Value.Value)
+                return false;
             (ExpectedTime, var lastTime) = (ExpectedTime.Add(LoopInterval.Value.Key), LoopInterval.Value.Value);
-            // Once past the end time, ExpectedTime is pinned to the end time while true is still
-            // returned.
+            // Once past the end time, ExpectedTime is pinned to the end time for that last run.
             ExpectedTime = ExpectedTime > lastTime ? lastTime : ExpectedTime;
             return true;
         }
