@@ -118,10 +118,11 @@ public static class StringExtensions
     public static bool IsDateTimeOfISO8601([NotNullWhen(true)] this string? source)
     {
         if (source.IsEmpty()) return false;
-        // Requires milliseconds and the T separator. The "." before the milliseconds is unescaped,
+        // Requires the date, the T separator, the time and milliseconds, whichever date branch
+        // matches. The "." before the milliseconds is unescaped,
         // so it matches any character. The leap-day branch checks divisibility by 4, and for
         // century years by 400.
-        return source.IsMatch("^((\\d{3}[1-9]|\\d{2}[1-9]\\d|\\d[1-9]\\d{2}|[1-9]\\d{3})-(((0[13578]|1[02])-(0[1-9]|[12]\\d|3[01]))|((0[469]|11)-(0[1-9]|[12]\\d|30))|(02-(0[1-9]|[1]\\d|2[0-8]))))|(((\\d{2})(0[48]|[2468][048]|[13579][26])|((0[48]|[2468][048]|[3579][26])00))-02-29)T([0-1]?[0-9]|2[0-3]):([0-5][0-9]):([0-5][0-9]).([0-9]{3})(Z|([+-]((0[0-9])|(1[0-2]))(:?([0-5][0-9]))?))?$");
+        return source.IsMatch("^(((\\d{3}[1-9]|\\d{2}[1-9]\\d|\\d[1-9]\\d{2}|[1-9]\\d{3})-(((0[13578]|1[02])-(0[1-9]|[12]\\d|3[01]))|((0[469]|11)-(0[1-9]|[12]\\d|30))|(02-(0[1-9]|[1]\\d|2[0-8]))))|(((\\d{2})(0[48]|[2468][048]|[13579][26])|((0[48]|[2468][048]|[3579][26])00))-02-29))T([0-1]?[0-9]|2[0-3]):([0-5][0-9]):([0-5][0-9]).([0-9]{3})(Z|([+-]((0[0-9])|(1[0-2]))(:?([0-5][0-9]))?))?$");
     }
 
     /// <summary>
@@ -254,12 +255,11 @@ public static class StringExtensions
     /// <param name="source">原始字符串</param>
     public static string ToCamelCase(this string source)
     {
-        // Removes "_" and spaces and lowercases only the first letter of each part, e.g.
-        // "User_Name" becomes "userName"... actually "userName" only if later parts already start
-        // uppercase; "User_name" gives "username".
+        // Removes "_" and spaces, lowercases the first letter of the first part and uppercases
+        // the first letter of each later part, e.g. "user_name" and "User Name" become "userName".
         if (source.IsEmpty()) return source;
         var values = source.Split(_camelCaseSeparators, StringSplitOptions.RemoveEmptyEntries)
-                           .Select(x => char.ToLower(x[0]) + x[1..]);
+                           .Select((x, i) => (i == 0 ? char.ToLower(x[0]) : char.ToUpper(x[0])) + x[1..]);
         return string.Join(string.Empty, values);
     }
 
