@@ -1,3 +1,5 @@
+using System.Diagnostics.CodeAnalysis;
+
 namespace System.Linq;
 
 /// <summary>
@@ -28,7 +30,7 @@ public static class IEnumerableExtensions
     /// <summary>
     ///     A null or empty sequence is empty.
     /// </summary>
-    public static bool IsEmpty<T>([Diagnostics.CodeAnalysis.NotNullWhen(false)] this IEnumerable<T>? source)
+    public static bool IsEmpty<T>([NotNullWhen(false)] this IEnumerable<T>? source)
     {
         return source == null || !source.Any();
     }
