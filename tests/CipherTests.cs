@@ -44,6 +44,9 @@ public class CipherTests
         Assert.Equal(Text, aes.DecryptBase64(cbc, CipherMode.CBC, PaddingMode.PKCS7));
         Assert.Equal(Text, aes.DecryptHex(ecb, CipherMode.ECB, PaddingMode.PKCS7));
         Assert.NotEqual(Convert.ToHexString(Convert.FromBase64String(cbc)), ecb);
+
+        var withoutIv = new AesAlgorithm("0123456789abcdef");
+        Assert.Equal(Text, withoutIv.DecryptBase64(withoutIv.EncryptBase64(Text, CipherMode.CBC, PaddingMode.PKCS7), CipherMode.CBC, PaddingMode.PKCS7));
     }
 
     [Fact]
@@ -164,6 +167,8 @@ public class CipherTests
         Assert.Equal(Text, rsa.DecryptBase64(ciphertext, RSAEncryptionPadding.OaepSHA1));
         Assert.True(rsa.VerifyBase64(Text, signature, RSASignaturePadding.Pkcs1, HashAlgorithmName.SHA256));
         Assert.False(rsa.VerifyBase64(Text + "!", signature, RSASignaturePadding.Pkcs1, HashAlgorithmName.SHA256));
+        Assert.Equal(Text, rsa.DecryptBase64(rsa.EncryptBase64(Text, RSAEncryptionPadding.OaepSHA256), RSAEncryptionPadding.OaepSHA256));
+        Assert.True(rsa.VerifyBase64(Text, rsa.SignBase64(Text, RSASignaturePadding.Pss, HashAlgorithmName.SHA256), RSASignaturePadding.Pss, HashAlgorithmName.SHA256));
     }
 
     [Fact]

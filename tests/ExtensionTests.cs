@@ -57,6 +57,9 @@ public class ExtensionTests
         Assert.Equal(time.AddMilliseconds(-500), time.ToUnixTimestamp().ToWindowsDateTime());
         Assert.Equal(time, time.ToUnixTimestamp(UnixTimestampUnit.Milliseconds).ToWindowsDateTime(UnixTimestampUnit.Milliseconds));
         Assert.Equal(0L.ToWindowsDateTime(), (-5L).ToWindowsDateTime());
+        var utc = new DateTime(2024, 1, 2, 3, 4, 5, DateTimeKind.Utc);
+        Assert.Equal(new DateTimeOffset(utc).ToUnixTimeSeconds(), utc.ToUnixTimestamp());
+        Assert.Equal(utc, new DateTimeOffset(utc).ToUnixTimeSeconds().ToWindowsDateTime().ToUniversalTime());
     }
 
     [Fact]
@@ -152,7 +155,8 @@ public class ExtensionTests
 
         Assert.Equal((Permission)7, all);
         Assert.Equal(new[] { Permission.Read, Permission.Execute }, (Permission.Read | Permission.Execute).BitSpread());
-        Assert.Equal(new[] { Permission.None, Permission.Read, Permission.None, Permission.None }, Permission.Read.BitSpread(includeDefault: true));
+        Assert.Equal(new[] { Permission.None, Permission.Read }, Permission.Read.BitSpread(includeDefault: true));
+        Assert.Equal(new[] { FileAccess.Read }, FileAccess.Read.BitSpread());
         Assert.Equal(Permission.Write, all.BitRemove(Permission.Read | Permission.Execute));
     }
 
@@ -293,6 +297,14 @@ public class ExtensionTests
         Assert.Equal(0, stream.Position);
         Assert.Equal("流数据", stream.GetString("utf-8"));
         Assert.Equal("流数据", stream.GetString(Encoding.UTF8));
+        Assert.Equal(bytes, new TwoBytesAtATimeStream(bytes).ToBytes());
+    }
+
+    private sealed class TwoBytesAtATimeStream(byte[] bytes) : MemoryStream(bytes)
+    {
+        public override int Read(byte[] buffer, int offset, int count) => base.Read(buffer, offset, Math.Min(count, 2));
+
+        public override int Read(Span<byte> buffer) => base.Read(buffer[..Math.Min(buffer.Length, 2)]);
     }
 
     [Fact]
@@ -327,7 +339,7 @@ public class ExtensionTests
         Assert.Equal(["userName", "userName", "userIDCode"], new[] { "user_name", "User Name", "UserID_code" }.Select(x => x.ToCamelCase()));
         Assert.Equal([1, 2], "1,,2".SplitTo<int>());
         Assert.Equal([1, 2], "1;2".SplitTo<int?>(";"));
-        Assert.Null("".SplitTo<int>());
+        Assert.Empty("".SplitTo<int>());
     }
 
     [Fact]

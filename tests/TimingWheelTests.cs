@@ -23,8 +23,11 @@ public class TimingWheelTests
         var removedFired = new ConcurrentQueue<(DateTime, DateTime)>();
         var removed = new TimingWheelTask(TimeSpan.FromMilliseconds(300), Record(removedFired));
         var task = new TimingWheelTask(TimeSpan.FromMilliseconds(400), Record(fired));
+        var lateInSecondFired = new ConcurrentQueue<(DateTime, DateTime)>();
+        var now = DateTime.Now;
+        var lateInSecond = new TimingWheelTask(now.AddMilliseconds(950 - now.Millisecond).AddSeconds(2), Record(lateInSecondFired));
 
-        MultilayerTimingWheel.AddTask([task, removed]);
+        MultilayerTimingWheel.AddTask([task, removed, lateInSecond]);
         MultilayerTimingWheel.RemoveTask(removed);
         await WaitUntil(() => !fired.IsEmpty);
         await Task.Delay(500);
@@ -32,6 +35,9 @@ public class TimingWheelTests
         var (firedAt, dueAt) = Assert.Single(fired);
         Assert.True(firedAt >= dueAt.AddMilliseconds(-20), $"fired at {firedAt:O}, due at {dueAt:O}");
         Assert.Empty(removedFired);
+        await WaitUntil(() => !lateInSecondFired.IsEmpty);
+        (firedAt, dueAt) = Assert.Single(lateInSecondFired);
+        Assert.True(firedAt >= dueAt.AddMilliseconds(-20), $"fired at {firedAt:O}, due at {dueAt:O}");
     }
 
     [Fact]

@@ -50,13 +50,14 @@ namespace Quill.Foundation.Common.CipherAlgorithm
         {
             using var aes = Aes.Create();
             aes.Key = _keyBytes;
-            // With no configured IV, the IV that Aes.Create generated is kept and is not part of
-            // the output. ECB mode ignores the IV.
+            // With no configured IV, the IV that Aes.Create generated leads the output, so that
+            // Decrypt can read it back. ECB mode ignores the IV.
             aes.IV = _ivBytes ?? aes.IV;
             aes.Mode = mode;
             aes.Padding = padding;
 
             using MemoryStream stream = new();
+            if (_ivBytes == null && mode != CipherMode.ECB) stream.Write(aes.IV);
             using CryptoStream cryptoStream = new(stream, aes.CreateEncryptor(), CryptoStreamMode.Write);
             cryptoStream.Write(plaintextBytes, 0, plaintextBytes.Length);
             // Close flushes the final block, including padding, into the MemoryStream. ToArray
@@ -70,13 +71,15 @@ namespace Quill.Foundation.Common.CipherAlgorithm
         {
             using var aes = Aes.Create();
             aes.Key = _keyBytes;
-            aes.IV = _ivBytes ?? aes.IV;
+            // With no configured IV, the IV is the first block of the ciphertext.
+            var offset = _ivBytes == null && mode != CipherMode.ECB ? aes.IV.Length : 0;
+            aes.IV = _ivBytes ?? (offset > 0 ? ciphertextBytes[..offset] : aes.IV);
             aes.Mode = mode;
             aes.Padding = padding;
 
             using MemoryStream stream = new();
             using CryptoStream cryptoStream = new(stream, aes.CreateDecryptor(), CryptoStreamMode.Write);
-            cryptoStream.Write(ciphertextBytes, 0, ciphertextBytes.Length);
+            cryptoStream.Write(ciphertextBytes, offset, ciphertextBytes.Length - offset);
             // The final block is decrypted and its padding removed here. A wrong key, IV or
             // padding mode usually surfaces as a CryptographicException at this point.
             cryptoStream.Close();

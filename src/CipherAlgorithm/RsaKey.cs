@@ -196,8 +196,7 @@ namespace Quill.Foundation.Common.CipherAlgorithm
         /// </summary>
         public static int GetKeySize(AsymmetricKeyParameter keyParameter)
         {
-            // The provider created here is never disposed.
-            var rsaCryptoProvider = GetRsaCryptoProvider(keyParameter);
+            using var rsaCryptoProvider = GetRsaCryptoProvider(keyParameter);
             return rsaCryptoProvider.KeySize;
         }
 

@@ -47,7 +47,7 @@ public abstract class SysRsaKey
         // PKCS#1 "BEGIN RSA PUBLIC KEY" body does not parse, and a non-RSA key fails the cast in
         // GetPublicKeyXml.
         var publicKeyXml = GetPublicKeyXml(ConvertPemToBase64(publicKeyPkcs8));
-        var rsa = new RSACryptoServiceProvider();
+        var rsa = RSA.Create();
         rsa.FromXmlString(publicKeyXml);
         return rsa;
     }
@@ -62,7 +62,7 @@ public abstract class SysRsaKey
         // Private text must be PKCS#8 ("BEGIN PRIVATE KEY"). The cast to
         // RsaPrivateCrtKeyParameters needs the full CRT values.
         var privateKeyXml = GetPrivateKeyXml(ConvertPemToBase64(privateKeyPkcs8));
-        var rsa = new RSACryptoServiceProvider();
+        var rsa = RSA.Create();
         rsa.FromXmlString(privateKeyXml);
         return rsa;
     }

@@ -5,17 +5,17 @@ public static class DateTimeExtensions
     #region Unix Timestamp
 
     /// <summary>
-    /// The epoch is taken as local midnight, so conversions in both directions shift by the local
-    /// UTC offset and stay consistent only with each other.
+    /// The epoch in UTC. Times are converted to UTC by their Kind (an unspecified Kind counts as
+    /// local), and timestamps come back as local times.
     /// </summary>
-    private static readonly DateTime _baseDateTime = new DateTime(1970, 1, 1).ToLocalTime();
+    private static readonly DateTime _baseDateTime = DateTime.UnixEpoch;
 
     public static DateTime ToWindowsDateTime(this long unixTimestamp, UnixTimestampUnit unit = UnixTimestampUnit.Seconds)
     {
         long unitTick = unit == UnixTimestampUnit.Seconds ? TimeSpan.TicksPerSecond : TimeSpan.TicksPerMillisecond;
         // Negative timestamps are clamped to zero and map to the epoch itself; 1500 in
         // milliseconds gives the epoch plus 1.5 seconds.
-        return _baseDateTime.AddTicks(Math.Max(unixTimestamp, 0) * unitTick);
+        return _baseDateTime.AddTicks(Math.Max(unixTimestamp, 0) * unitTick).ToLocalTime();
     }
 
     public static long ToUnixTimestamp(this DateTime windowsTime, UnixTimestampUnit unit = UnixTimestampUnit.Seconds)
@@ -23,7 +23,7 @@ public static class DateTimeExtensions
         long unitTick = unit == UnixTimestampUnit.Seconds ? TimeSpan.TicksPerSecond : TimeSpan.TicksPerMillisecond;
         // Integer division truncates toward zero, so sub-unit remainders are dropped and times
         // before the epoch give negative values.
-        return (windowsTime.Ticks - _baseDateTime.Ticks) / unitTick;
+        return (windowsTime.ToUniversalTime().Ticks - _baseDateTime.Ticks) / unitTick;
     }
 
     #endregion

@@ -102,10 +102,11 @@ public static class EnumExtensions
         where TEnum : struct, Enum
     {
         var intValue = Convert.ToInt32(enumValue);
-        // Each member is masked with the input, so a combined member yields only its overlapping
-        // bits, and bits with no member are dropped.
+        // Each member whose bits are all set in the input is returned once, so a combined member
+        // counts only when all its bits are set, and bits with no member are dropped.
         return Enum.GetValues<TEnum>()
-            .Select(x => Convert.ToInt32(x) & intValue)
+            .Select(x => Convert.ToInt32(x))
+            .Where(x => (x & intValue) == x)
             .WhereIf(!includeDefault, x => x != 0)
             .Select(x => Enum.Parse<TEnum>(x.ToString())).ToList();
     }

@@ -13,8 +13,7 @@ public static class NumericExtensions
     /// <returns></returns>
     public static decimal RoundPositive(this decimal source, int decimals = 0)
     {
-        // Only exact midpoints are affected: 2.5 becomes 3 and -2.5 becomes -2, while 2.4 still
-        // becomes 2.
+        // Every value rounds toward positive infinity: 2.4 and 2.5 become 3, and -2.5 becomes -2.
         return Math.Round(source, decimals, MidpointRounding.ToPositiveInfinity);
     }
 
@@ -26,7 +25,7 @@ public static class NumericExtensions
     /// <returns></returns>
     public static decimal RoundNegative(this decimal source, int decimals = 0)
     {
-        // Midpoints go toward negative infinity: 2.5 becomes 2 and -2.5 becomes -3.
+        // Every value rounds toward negative infinity: 2.5 and 2.6 become 2, and -2.5 becomes -3.
         return Math.Round(source, decimals, MidpointRounding.ToNegativeInfinity);
     }
 

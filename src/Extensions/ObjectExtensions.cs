@@ -208,6 +208,7 @@ public static class ObjectExtensions
         else
         {
             var enumerator = ((IEnumerable)source).GetEnumerator();
+            using var disposable = enumerator as IDisposable;
             while (enumerator.MoveNext())
             {
                 yield return enumerator.Current;

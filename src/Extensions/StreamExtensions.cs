@@ -41,11 +41,11 @@ public static class StreamExtensions
     /// <returns></returns>
     public static byte[] ToBytes(this Stream value)
     {
-        // Requires a seekable stream with a known length. Only a single Read is made, so a stream
-        // that returns fewer bytes leaves the rest of the array zero.
+        // Requires a seekable stream with a known length. Reads until the array is full, however
+        // few bytes each Read returns.
         var bytes = new byte[value.Length];
         value.Seek(0, SeekOrigin.Begin);
-        value.Read(bytes, 0, bytes.Length);
+        value.ReadExactly(bytes, 0, bytes.Length);
         // Rewinds again so the caller can reuse the stream from the start.
         value.Seek(0, SeekOrigin.Begin);
         return bytes;

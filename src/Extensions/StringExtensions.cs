@@ -274,9 +274,9 @@ public static class StringExtensions
                                           RegexOptions options = RegexOptions.None)
     {
         var list = new List<string>();
-        // The loop stops at the first zero-length match, so a pattern that can match empty may
-        // drop later non-empty matches.
-        for (var match = Regex.Match(source, pattern, options); match.Length > 0; match = match.NextMatch())
+        // The loop runs while matches succeed, so a pattern that can match empty also returns its
+        // empty matches.
+        for (var match = Regex.Match(source, pattern, options); match.Success; match = match.NextMatch())
         {
             list.Add(match.ToString());
         }
@@ -319,8 +319,8 @@ public static class StringExtensions
     [return: NotNullIfNotNull("source")]
     public static List<T>? SplitTo<T>(this string? source, string seperator = ",")
     {
-        // Returns null for both null and empty input, not an empty list.
-        if (source.IsEmpty()) return null;
+        // Returns null for null input and an empty list for empty input.
+        if (source is null) return null;
 
         var targetType = typeof(T);
         var valueType = Nullable.GetUnderlyingType(targetType);

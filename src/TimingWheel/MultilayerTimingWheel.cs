@@ -88,6 +88,7 @@ public class MultilayerTimingWheel
     private static async Task UpdateAsync(DateTime occurredTime)
     {
         var list = new List<TimingWheelTask>();
+        var nextSecondList = new List<TimingWheelTask>();
         lock (_locker)
         {
             // Tasks cascade down one level per wheel, and only from the slot that matches the
@@ -137,11 +138,14 @@ public class MultilayerTimingWheel
             {
                 var value6 = linkedList6.First();
                 linkedList6.RemoveFirst();
-                // The slot is rounded up; for example, 250 ms gives 2.5, which rounds to 3. The
-                // modulo maps 950 ms or more, which rounds up to 10, onto slot 0 of the same
-                // second.
-                var num = ((decimal)value6.ExpectedTime.Millisecond / _interval).RoundPositive(0) % _milliseconds;
-                _millisecondWheel[(int)num].AddLast(value6);
+                // The slot is rounded up; for example, 250 ms gives 2.5, which rounds to 3. Over
+                // 900 ms rounds up to 10, the 0 ms tick of the next second, so such a task goes to
+                // slot 0 only after this tick's slot has been taken.
+                var num = ((decimal)value6.ExpectedTime.Millisecond / _interval).RoundPositive(0);
+                if (num < _milliseconds)
+                    _millisecondWheel[(int)num].AddLast(value6);
+                else
+                    nextSecondList.Add(value6);
             }
 
             // The current tick rounds down, so a task due at 250 ms fires on the 300 ms tick,
@@ -153,6 +157,11 @@ public class MultilayerTimingWheel
                 var value7 = linkedList7.First();
                 linkedList7.RemoveFirst();
                 list.Add(value7);
+            }
+
+            foreach (var task in nextSecondList)
+            {
+                _millisecondWheel[0].AddLast(task);
             }
         }
 

@@ -96,9 +96,9 @@ public class CollectionEnumDataTypeAttribute : DataTypeAttribute
                                    ? Enum.Parse(EnumType, s, false)
                                    : Enum.ToObject(EnumType, elementValue);
             }
-            catch (ArgumentException)
+            catch (Exception ex) when (ex is ArgumentException or OverflowException)
             {
-                // Type of value has to be an Enum or the type's underlying type
+                // Type of value has to be an Enum or the type's underlying type, within its range
                 return false;
             }
         }
