@@ -69,10 +69,10 @@ public class MultilayerTimingWheel
                     _expectedHandleTime = _expectedHandleTime.AddMilliseconds(_interval);
                     // TimeSpan.Milliseconds is only the millisecond part, 0 to 999, so a gap of
                     // 1.2 s waits just 200 ms.
-                    var num = Math.Max(0, (_expectedHandleTime - DateTime.Now).Milliseconds);
-                    if (num > 0)
+                    var delay = Math.Max(0, (_expectedHandleTime - DateTime.Now).Milliseconds);
+                    if (delay > 0)
                     {
-                        await Task.Delay(num);
+                        await Task.Delay(delay);
                     }
                 }
                 catch (Exception)
@@ -87,76 +87,76 @@ public class MultilayerTimingWheel
 
     private static async Task UpdateAsync(DateTime occurredTime)
     {
-        var list = new List<TimingWheelTask>();
+        var dueTasks = new List<TimingWheelTask>();
         var nextSecondList = new List<TimingWheelTask>();
         lock (_locker)
         {
             // Tasks cascade down one level per wheel, and only from the slot that matches the
             // current time, so each task reaches the level below when its larger unit comes due.
-            var linkedList = _yearWheel[occurredTime.Year];
-            while (linkedList.Count > 0)
+            var yearSlot = _yearWheel[occurredTime.Year];
+            while (yearSlot.Count > 0)
             {
-                var value = linkedList.First();
-                linkedList.RemoveFirst();
-                _monthWheel[value.ExpectedTime.Month].AddLast(value);
+                var yearTask = yearSlot.First();
+                yearSlot.RemoveFirst();
+                _monthWheel[yearTask.ExpectedTime.Month].AddLast(yearTask);
             }
 
-            var linkedList2 = _monthWheel[occurredTime.Month];
-            while (linkedList2.Count > 0)
+            var monthSlot = _monthWheel[occurredTime.Month];
+            while (monthSlot.Count > 0)
             {
-                var value2 = linkedList2.First();
-                linkedList2.RemoveFirst();
-                _dayWheel[value2.ExpectedTime.Day].AddLast(value2);
+                var monthTask = monthSlot.First();
+                monthSlot.RemoveFirst();
+                _dayWheel[monthTask.ExpectedTime.Day].AddLast(monthTask);
             }
 
-            var linkedList3 = _dayWheel[occurredTime.Day];
-            while (linkedList3.Count > 0)
+            var daySlot = _dayWheel[occurredTime.Day];
+            while (daySlot.Count > 0)
             {
-                var value3 = linkedList3.First();
-                linkedList3.RemoveFirst();
-                _hourWheel[value3.ExpectedTime.Hour].AddLast(value3);
+                var dayTask = daySlot.First();
+                daySlot.RemoveFirst();
+                _hourWheel[dayTask.ExpectedTime.Hour].AddLast(dayTask);
             }
 
-            var linkedList4 = _hourWheel[occurredTime.Hour];
-            while (linkedList4.Count > 0)
+            var hourSlot = _hourWheel[occurredTime.Hour];
+            while (hourSlot.Count > 0)
             {
-                var value4 = linkedList4.First();
-                linkedList4.RemoveFirst();
-                _minuteWheel[value4.ExpectedTime.Minute].AddLast(value4);
+                var hourTask = hourSlot.First();
+                hourSlot.RemoveFirst();
+                _minuteWheel[hourTask.ExpectedTime.Minute].AddLast(hourTask);
             }
 
-            var linkedList5 = _minuteWheel[occurredTime.Minute];
-            while (linkedList5.Count > 0)
+            var minuteSlot = _minuteWheel[occurredTime.Minute];
+            while (minuteSlot.Count > 0)
             {
-                var value5 = linkedList5.First();
-                linkedList5.RemoveFirst();
-                _secondWheel[value5.ExpectedTime.Second].AddLast(value5);
+                var minuteTask = minuteSlot.First();
+                minuteSlot.RemoveFirst();
+                _secondWheel[minuteTask.ExpectedTime.Second].AddLast(minuteTask);
             }
 
-            var linkedList6 = _secondWheel[occurredTime.Second];
-            while (linkedList6.Count > 0)
+            var secondSlot = _secondWheel[occurredTime.Second];
+            while (secondSlot.Count > 0)
             {
-                var value6 = linkedList6.First();
-                linkedList6.RemoveFirst();
+                var secondTask = secondSlot.First();
+                secondSlot.RemoveFirst();
                 // The slot is rounded up; for example, 250 ms gives 2.5, which rounds to 3. Over
                 // 900 ms rounds up to 10, the 0 ms tick of the next second, so such a task goes to
                 // slot 0 only after this tick's slot has been taken.
-                var num = ((decimal)value6.ExpectedTime.Millisecond / _interval).RoundPositive(0);
-                if (num < _milliseconds)
-                    _millisecondWheel[(int)num].AddLast(value6);
+                var slot = ((decimal)secondTask.ExpectedTime.Millisecond / _interval).RoundPositive(0);
+                if (slot < _milliseconds)
+                    _millisecondWheel[(int)slot].AddLast(secondTask);
                 else
-                    nextSecondList.Add(value6);
+                    nextSecondList.Add(secondTask);
             }
 
             // The current tick rounds down, so a task due at 250 ms fires on the 300 ms tick,
             // never early.
-            var num2 = ((decimal)occurredTime.Millisecond / _interval).RoundNegative(0) % _milliseconds;
-            var linkedList7 = _millisecondWheel[(int)num2];
-            while (linkedList7.Count > 0)
+            var currentSlot = ((decimal)occurredTime.Millisecond / _interval).RoundNegative(0) % _milliseconds;
+            var millisecondSlot = _millisecondWheel[(int)currentSlot];
+            while (millisecondSlot.Count > 0)
             {
-                var value7 = linkedList7.First();
-                linkedList7.RemoveFirst();
-                list.Add(value7);
+                var millisecondTask = millisecondSlot.First();
+                millisecondSlot.RemoveFirst();
+                dueTasks.Add(millisecondTask);
             }
 
             foreach (var task in nextSecondList)
@@ -167,13 +167,13 @@ public class MultilayerTimingWheel
 
         // Tasks run outside the lock, so they can add or remove tasks without deadlock; they run
         // in batches of 500.
-        foreach (var item in list.Chunk(500))
+        foreach (var batch in dueTasks.Chunk(500))
         {
-            await Task.WhenAll(item.Select(x => ExecuteTasAsync(x)));
+            await Task.WhenAll(batch.Select(x => ExecuteTaskAsync(x)));
         }
     }
 
-    private static async Task ExecuteTasAsync(TimingWheelTask task)
+    private static async Task ExecuteTaskAsync(TimingWheelTask task)
     {
         // A true result re-adds the task, and it is placed again by its ExpectedTime.
         if (await task.ExecuteAsync())
@@ -219,7 +219,7 @@ public class MultilayerTimingWheel
         {
             // A task already past due runs at once and is not awaited, so its exceptions are not
             // seen here.
-            ExecuteTasAsync(task);
+            ExecuteTaskAsync(task);
         }
     }
 
