@@ -94,8 +94,8 @@ namespace Quill.Foundation.Common.CipherAlgorithm
         public string DecryptBase64(string ciphertextBase64, CipherMode mode, PaddingMode padding)
         {
             var ciphertextBytes = Convert.FromBase64String(ciphertextBase64);
-            var plaintetBytes = Decrypt(ciphertextBytes, mode, padding);
-            return _encoding.GetString(plaintetBytes);
+            var plaintextBytes = Decrypt(ciphertextBytes, mode, padding);
+            return _encoding.GetString(plaintextBytes);
         }
 
         public string EncryptHex(string plaintext, CipherMode mode, PaddingMode padding)
@@ -106,8 +106,8 @@ namespace Quill.Foundation.Common.CipherAlgorithm
         public string DecryptHex(string ciphertextHex, CipherMode mode, PaddingMode padding)
         {
             var ciphertextBytes = Convert.FromHexString(ciphertextHex);
-            var plaintetBytes = Decrypt(ciphertextBytes, mode, padding);
-            return _encoding.GetString(plaintetBytes);
+            var plaintextBytes = Decrypt(ciphertextBytes, mode, padding);
+            return _encoding.GetString(plaintextBytes);
         }
 
 
@@ -164,8 +164,8 @@ namespace Quill.Foundation.Common.CipherAlgorithm
             var ciphertextBytes = Convert.FromBase64String(ciphertextBase64);
             var nonceBytes = _encoding.GetBytes(nonce);
             var associatedDataBytes = associatedData is null ? null : _encoding.GetBytes(associatedData);
-            var plaintetBytes = GcmDecrypt(ciphertextBytes, nonceBytes, associatedDataBytes);
-            return _encoding.GetString(plaintetBytes);
+            var plaintextBytes = GcmDecrypt(ciphertextBytes, nonceBytes, associatedDataBytes);
+            return _encoding.GetString(plaintextBytes);
         }
 
         public string GcmEncryptHex(string plaintext, string nonce, string? associatedData = null)
@@ -180,8 +180,8 @@ namespace Quill.Foundation.Common.CipherAlgorithm
             var ciphertextBytes = Convert.FromHexString(ciphertextHex);
             var nonceBytes = _encoding.GetBytes(nonce);
             var associatedDataBytes = associatedData is null ? null : _encoding.GetBytes(associatedData);
-            var plaintetBytes = GcmDecrypt(ciphertextBytes, nonceBytes, associatedDataBytes);
-            return _encoding.GetString(plaintetBytes);
+            var plaintextBytes = GcmDecrypt(ciphertextBytes, nonceBytes, associatedDataBytes);
+            return _encoding.GetString(plaintextBytes);
         }
 
     }

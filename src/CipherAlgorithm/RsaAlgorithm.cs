@@ -102,8 +102,8 @@ namespace Quill.Foundation.Common.CipherAlgorithm
         public string DecryptBase64(string ciphertextBase64, RsaCipherPadding padding, RsaOaepDigest? oaepDigest = null)
         {
             var ciphertextBytes = Convert.FromBase64String(ciphertextBase64);
-            var plaintetBytes = Decrypt(ciphertextBytes, padding, oaepDigest);
-            return _encoding.GetString(plaintetBytes);
+            var plaintextBytes = Decrypt(ciphertextBytes, padding, oaepDigest);
+            return _encoding.GetString(plaintextBytes);
         }
 
         public byte[] Sign(byte[] plaintextBytes, RsaSignerPadding padding, RsaDigest contentDigest, RsaDigest? mfgDigest = null)

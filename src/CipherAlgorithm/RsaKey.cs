@@ -385,13 +385,13 @@ namespace Quill.Foundation.Common.CipherAlgorithm
                     var publicKeyInfo = new RsaPublicKeyStructure(publicKeyParameter.Modulus, publicKeyParameter.Exponent);
 
                     // 获取 PKCS1 格式的公钥
-                    byte[] publicKeyPkcs8 = publicKeyInfo.GetDerEncoded();
+                    byte[] publicKeyPkcs1 = publicKeyInfo.GetDerEncoded();
 
                     // 将 PKCS1 格式的公钥转换为 PEM 格式
                     using (var stringWriter = new StringWriter())
                     using (var pemWriter = new PemWriter(stringWriter))
                     {
-                        var pemObject = new Org.BouncyCastle.Utilities.IO.Pem.PemObject("RSA PUBLIC KEY", publicKeyPkcs8);
+                        var pemObject = new Org.BouncyCastle.Utilities.IO.Pem.PemObject("RSA PUBLIC KEY", publicKeyPkcs1);
 
                         pemWriter.WriteObject(pemObject);
 
@@ -465,7 +465,7 @@ namespace Quill.Foundation.Common.CipherAlgorithm
                 if (pemReader.ReadObject() is RsaPrivateCrtKeyParameters privateKeyParameter)
                 {
                     // 创建私钥信息
-                    var publicKeyInfo = PrivateKeyFactory.CreateKey(PrivateKeyInfoFactory.CreatePrivateKeyInfo(privateKeyParameter));
+                    var privateKey = PrivateKeyFactory.CreateKey(PrivateKeyInfoFactory.CreatePrivateKeyInfo(privateKeyParameter));
 
                     // 将私钥以 PKCS1 PEM 格式写出
                     using (var stringWriter = new StringWriter())
@@ -474,7 +474,7 @@ namespace Quill.Foundation.Common.CipherAlgorithm
                         // PemWriter writes RSA private key parameters as a PKCS#1 "RSA PRIVATE
                         // KEY" block; the round trip through PrivateKeyInfo does not change the
                         // key.
-                        pemWriter.WriteObject(publicKeyInfo);
+                        pemWriter.WriteObject(privateKey);
 
                         return stringWriter.ToString();
                     }

@@ -390,10 +390,10 @@ public class Sm2Algorithm
 
         // Sign 1 reads the bytes as unsigned, so a first byte of 0x80 or more still gives a
         // positive INTEGER.
-        var BigIntegers = new BigInteger(1, Arrays.CopyOfRange(signaturePlainBytes, 0, _rsLength));
+        var r = new BigInteger(1, Arrays.CopyOfRange(signaturePlainBytes, 0, _rsLength));
         var s = new BigInteger(1, Arrays.CopyOfRange(signaturePlainBytes, _rsLength, 64));
         var v = new Asn1EncodableVector();
-        v.Add(new DerInteger(BigIntegers));
+        v.Add(new DerInteger(r));
         v.Add(new DerInteger(s));
         // DER puts a 0x00 byte before any INTEGER whose top bit is set, so the output length
         // varies, usually 70 to 72 bytes.
