@@ -139,7 +139,7 @@ namespace Quill.Foundation.Common.CipherAlgorithm
         public static IDigest GetDigest(RsaDigest digest)
         {
             // Any value outside these cases throws NotImplementedException.
-            IDigest digester = digest switch
+            return digest switch
             {
                 RsaDigest.MD2 => new MD2Digest(),
                 RsaDigest.MD5 => new MD5Digest(),
@@ -150,7 +150,6 @@ namespace Quill.Foundation.Common.CipherAlgorithm
                 RsaDigest.SHA512 => new Sha512Digest(),
                 _ => throw new NotImplementedException($"未知的摘要算法类型“{digest}”"),
             };
-            return digester;
         }
 
         public static IAsymmetricBlockCipher GetCipher(RsaCipherPadding padding, RsaOaepDigest? oaepDigest)

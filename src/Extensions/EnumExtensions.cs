@@ -33,10 +33,10 @@ public static class EnumExtensions
                 current.Value = (int)field.GetRawConstantValue()!;
 
                 // A member without a Description attribute falls back to its own name.
-                current.Description = (field.GetCustomAttribute<DescriptionAttribute>()?.Description ?? field.Name)!;
+                current.Description = field.GetCustomAttribute<DescriptionAttribute>()?.Description ?? field.Name;
 
                 // Alias stays null when the attribute is absent.
-                current.Alias = (field.GetCustomAttribute<AliasAttribute>()?.Name)!;
+                current.Alias = field.GetCustomAttribute<AliasAttribute>()?.Name;
 
                 list.Add(current);
             }
@@ -58,7 +58,7 @@ public static class EnumExtensions
     public static TEnum? GetItemByDescription<TEnum>(string description)
         where TEnum : struct, Enum
     {
-        var result = (dynamic)GetEnumProperties(typeof(TEnum)).FirstOrDefault(t => t.Description == description);
+        var result = GetEnumProperties(typeof(TEnum)).FirstOrDefault(t => t.Description == description);
         return result == null ? null : (TEnum)result.Value;
     }
     public static string? GetDescription(this Type enumType, int? value)

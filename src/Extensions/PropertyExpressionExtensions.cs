@@ -118,8 +118,6 @@ public static class PropertyExpressionExtensions
             }
             else
             {
-                // The result of this call is discarded, so it has no effect on the assignment.
-                finalType.IsNumeric(false);
                 property.SetValue(instance, Convert.ChangeType(value, finalType));
             }
         }
@@ -224,20 +222,10 @@ public static class PropertyExpressionExtensions
         }
         else
         {
-            if (finalType.IsNumeric())
-            {
-                statements.Add(
-                  Expression.Block(
-                      Expression.Call(instance, method, converter),
-                      jump));
-            }
-            else
-            {
-                statements.Add(
-                  Expression.Block(
-                      Expression.Call(instance, method, converter),
-                      jump));
-            }
+            statements.Add(
+              Expression.Block(
+                  Expression.Call(instance, method, converter),
+                  jump));
         }
 
         // The end label closes the block, and every jump above targets it to leave the setter.

@@ -39,7 +39,7 @@ public class CollectionEnumDataTypeAttribute : DataTypeAttribute
             return true;
         var enumerableElementType = value.GetType().GetEnumerableElementType();
         // A value that is not an enumerable with a known element type is invalid.
-        if (enumerableElementType == (Type) null)
+        if (enumerableElementType == null)
             return false;
         // Element type is enum, but not target enum type.
         if (enumerableElementType.IsEnum && enumerableElementType != EnumType)
