@@ -119,9 +119,8 @@ public static class StringExtensions
     {
         if (source.IsEmpty()) return false;
         // Requires the date, the T separator, the time and milliseconds, whichever date branch
-        // matches. The "." before the milliseconds is unescaped,
-        // so it matches any character. The leap-day branch checks divisibility by 4, and for
-        // century years by 400.
+        // matches. The "." before the milliseconds is unescaped, so it matches any character. The
+        // leap-day branch checks divisibility by 4, and for century years by 400.
         return source.IsMatch("^(((\\d{3}[1-9]|\\d{2}[1-9]\\d|\\d[1-9]\\d{2}|[1-9]\\d{3})-(((0[13578]|1[02])-(0[1-9]|[12]\\d|3[01]))|((0[469]|11)-(0[1-9]|[12]\\d|30))|(02-(0[1-9]|[1]\\d|2[0-8]))))|(((\\d{2})(0[48]|[2468][048]|[13579][26])|((0[48]|[2468][048]|[3579][26])00))-02-29))T([0-1]?[0-9]|2[0-3]):([0-5][0-9]):([0-5][0-9]).([0-9]{3})(Z|([+-]((0[0-9])|(1[0-2]))(:?([0-5][0-9]))?))?$");
     }
 
